@@ -156,14 +156,14 @@ public class PlayerVoice : Script
 
     private bool IsPlayerShootingAtOccupiedVehicle(Ped player)
     {
-        if (player.IsInVehicle())
+        Vehicle targetVehicle = Game.Player.TargetedEntity as Vehicle;
+        if (targetVehicle != null)
         {
-            Vehicle playerVehicle = player.CurrentVehicle;
             if (player.IsShooting)
             {
                 // A vehicle counts as occupied if it has passengers or a driver who is not a
                 // player.
-                if (playerVehicle.PassengerCount > 0 || (playerVehicle.Driver != null && !playerVehicle.Driver.IsPlayer))
+                if (targetVehicle.PassengerCount > 0 || (targetVehicle.Driver != null && !targetVehicle.Driver.IsPlayer))
                 {
                     return true;
                 }
@@ -175,6 +175,15 @@ public class PlayerVoice : Script
 
     private void CheckForBump(PlayerVoiceConfig config)
     {
+        // An NPC whose 5-second window is over is forgotten, so only recent bumps are kept.
+        foreach (Ped npc in new List<Ped>(lastBumpedTime.Keys))
+        {
+            if ((DateTime.Now - lastBumpedTime[npc]).TotalSeconds >= 5)
+            {
+                lastBumpedTime.Remove(npc);
+            }
+        }
+
         foreach (Ped npc in World.GetAllPeds())
         {
             // Only living, on-foot NPCs can be bumped; the player and other player peds are
@@ -194,8 +203,7 @@ public class PlayerVoice : Script
         if (Game.Player.Character.IsTouching(npc))
         {
             // Each NPC gets its own 5-second window, so staying in contact does not retrigger
-            // every tick. Entries are never removed, so the dictionary grows with every NPC
-            // touched.
+            // every tick.
             if (lastBumpedTime.ContainsKey(npc) && (DateTime.Now - lastBumpedTime[npc]).TotalSeconds < 5)
             {
 

@@ -107,7 +107,7 @@ public class PlayerVoiceTests
 
         Start();
         player.IsShooting = true;
-        player.CurrentVehicle = new Vehicle { PassengerCount = 1 };
+        Game.Player.TargetedEntity = new Vehicle { PassengerCount = 1 };
         Assert.Equal(Combat * 0.5f, Tick());
 
         Start();
