@@ -352,9 +352,9 @@ public class PlayerVoice : Script
         if (Game.Player.Character.IsInVehicle())
         {
             Vehicle playerVehicle = Game.Player.Character.CurrentVehicle;
-            // The crash check runs only when this native returns true for the player's vehicle;
+            // The crash check runs only once the player's vehicle has collided with anything;
             // then it needs a touching living NPC or an occupied drivable vehicle.
-            if (Function.Call<bool>((Hash)0x8BAD02F0368D9E14, playerVehicle))
+            if (Function.Call<bool>(Hash.HAS_ENTITY_COLLIDED_WITH_ANYTHING, playerVehicle))
             {
                 foreach (Ped npc in World.GetAllPeds())
                 {
