@@ -114,8 +114,8 @@ public class PlayerVoice : Script
                     var target = Game.Player.TargetedEntity as Ped;
                     if (target != null && target.IsAlive)
                     {
-                            PlayRandomAudioFromFolder(config.AimAudioFolder, config);
-                            aimingStartTime = DateTime.MinValue;
+                        PlayRandomAudioFromFolder(config.AimAudioFolder, config);
+                        aimingStartTime = DateTime.MinValue;
                     }
                 }
             }
@@ -206,7 +206,6 @@ public class PlayerVoice : Script
             // every tick.
             if (lastBumpedTime.ContainsKey(npc) && (DateTime.Now - lastBumpedTime[npc]).TotalSeconds < 5)
             {
-
                 return false;
             }
             lastBumpedTime[npc] = DateTime.Now;
